@@ -1,7 +1,7 @@
 // The start: hosts (no argument) or joins a host on this machine ("client"); the address and port are the
 // settings BELVEVEX_ADDRESS and BELVEVEX_PORT (default 127.0.0.1 and 7777). Frames run at 60 a second; each line
 // of standard input is one step: key names held together for one frame ("F8", "K J H G"), "hold KEYS SECONDS",
-// "wait SECONDS", "status" or "quit". At the end of input it quits.
+// "wait SECONDS", "status" or "quit"; "#" starts a comment. At the end of input it quits.
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -19,6 +19,7 @@ namespace BelveVex.Example
             string address = Environment.GetEnvironmentVariable("BELVEVEX_ADDRESS") ?? "127.0.0.1";
             ushort port = ushort.Parse(Environment.GetEnvironmentVariable("BELVEVEX_PORT") ?? "7777");
             GameScene scene = GameScene.Start(!client, address, port);
+            Console.WriteLine("[Example] " + (client ? "joined " : "hosting on ") + address + ":" + port + " as client " + scene.Network.LocalClientId);
 
             BlockingCollection<string> lines = new BlockingCollection<string>();
             new Thread(() =>
@@ -36,7 +37,7 @@ namespace BelveVex.Example
             {
                 while (framesLeft == 0 && lines.TryTake(out string line))
                 {
-                    string[] words = line.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] words = line.Split('#')[0].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                     if (words.Length == 0) continue;
                     string verb = words[0].ToLowerInvariant();
                     if (verb == "quit") return 0;

@@ -12,7 +12,7 @@ namespace BelveVex.Tests
     public class NetworkTests : SceneTest
     {
         [Fact]
-        public void TwoProcesses_TheHostSeesTheClientsSkinMusicAndHit()
+        public void TwoProcesses_HostAndClientSeeEachOthersSkinAndTheHostTheClientsMusicAndHit()
         {
             ProcessStartInfo start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(AppContext.BaseDirectory, "Example.dll") + "\" client")
             {
@@ -26,7 +26,7 @@ namespace BelveVex.Tests
             {
                 client.OutputDataReceived += (s, e) => { lock (clientOutput) clientOutput.AppendLine(e.Data); };
                 client.BeginOutputReadLine();
-                client.StandardInput.Write("wait 1\nR\nwait 1\nN\nwait 1\n");
+                client.StandardInput.Write("wait 1\nR\nwait 1\nN\nwait 1\nstatus\n");
                 client.StandardInput.Close();
                 Stopwatch clock = Stopwatch.StartNew();
                 while (!client.HasExited && clock.Elapsed < TimeSpan.FromSeconds(60))
@@ -44,6 +44,7 @@ namespace BelveVex.Tests
             Assert.Equal(60f, Scene.Enemies[1].healthBase.currentHealth);
             Assert.Equal(100f, Scene.Enemies[0].healthBase.currentHealth);
             Assert.Contains("CustomSkin_1_1: plays 'brarerix_punch_impact'", clientOutput.ToString());
+            Assert.Contains("player 0: mode 1, music on, model CustomSkin_1_0", clientOutput.ToString());
         }
     }
 }
