@@ -38,7 +38,6 @@ namespace UnityEngine
         public static bool operator !=(Object a, Object b) => !(a == b);
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => id;
-        public override string ToString() => name;
 
         internal static IEnumerable<Object> Live => live.Where(o => !o.destroyed).ToList();
 

@@ -56,14 +56,21 @@ namespace BelveVex.Tests
             Assert.Equal(1, Count("All AiDirector prefabs: Brarerix | RedcapCannon | Redcap | Boar |"));
         }
 
-        [Fact]
-        public void KnockBack_BrarerixWearersAreHurtButNeverKnockedBack()
+        // Wearing mode, attacks a peer in Brarerix and enemy 0, both in reach.
+        private PlayerNetworking AttackBrarerixPeerInReach(int mode)
         {
-            Wear(7);
+            Wear(mode);
             PlayerNetworking remote = Remote(1, 1);
             remote.transform.position = new Vector3(0.5f, 0f, 1.2f);
             Scene.Frame(KeyCode.R);
             Scene.Frames(0.35f);
+            return remote;
+        }
+
+        [Fact]
+        public void KnockBack_BrarerixWearersAreHurtButNeverKnockedBack()
+        {
+            PlayerNetworking remote = AttackBrarerixPeerInReach(7);
 
             Assert.Equal(165f, remote.healthBase.currentHealth);
             Assert.False(remote.IsRagdolled);
@@ -75,11 +82,7 @@ namespace BelveVex.Tests
         [Fact]
         public void Seal_SlapStunsPlayersAndEnemiesForThreeSeconds()
         {
-            Wear(2);
-            PlayerNetworking remote = Remote(1, 1);
-            remote.transform.position = new Vector3(0.5f, 0f, 1.2f);
-            Scene.Frame(KeyCode.R);
-            Scene.Frames(0.35f);
+            PlayerNetworking remote = AttackBrarerixPeerInReach(2);
 
             Assert.InRange(Enemy.GetComponent<EnemyAi>().stunnedUntil - Time.time, 2.9f, 3f);
             Assert.False(ModelAnimator(remote).enabled);
