@@ -1,10 +1,12 @@
 // The start: hosts (no argument) or joins a host on this machine ("client"); the address and port are the
 // settings BELVEVEX_ADDRESS and BELVEVEX_PORT (default 127.0.0.1 and 7777). Frames run at 60 a second; each line
-// of standard input is one step: key names held together for one frame ("F8", "K J H G"), "hold KEYS SECONDS",
+// of standard input is one step: key names held together for one frame, then let go ("F8", "K J H G"), "hold KEYS SECONDS",
 // "wait SECONDS", "status" or "quit"; "#" starts a comment. At the end of input it quits.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
@@ -31,11 +33,11 @@ namespace BelveVex.Example
 
             Stopwatch clock = Stopwatch.StartNew();
             long frame = 0;
-            KeyCode[] keys = new KeyCode[0];
-            int framesLeft = 0;
+            KeyCode[] none = new KeyCode[0];
+            Queue<KeyCode[]> frames = new Queue<KeyCode[]>();
             while (true)
             {
-                while (framesLeft == 0 && lines.TryTake(out string line))
+                while (frames.Count == 0 && lines.TryTake(out string line))
                 {
                     string[] words = line.Split('#')[0].Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
                     if (words.Length == 0) continue;
@@ -47,20 +49,22 @@ namespace BelveVex.Example
                         continue;
                     }
                     bool timed = verb == "hold" || verb == "wait";
-                    string[] keyNames = verb == "hold" ? words.Skip(1).Take(words.Length - 2).ToArray() : (verb == "wait" ? new string[0] : words);
-                    float seconds = timed && words.Length > 1 && float.TryParse(words.Last(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float s2) ? s2 : 0f;
-                    if (!keyNames.All(k => Enum.TryParse(k, true, out KeyCode _)))
+                    string[] keyNames = timed ? words.Skip(1).Take(words.Length - 2).ToArray() : words;
+                    float seconds = 0f;
+                    if ((timed && !float.TryParse(words.Last(), NumberStyles.Float, CultureInfo.InvariantCulture, out seconds)) ||
+                        !keyNames.All(k => Enum.TryParse(k, true, out KeyCode _)))
                     {
                         Console.WriteLine("? " + line);
                         continue;
                     }
-                    keys = keyNames.Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)).ToArray();
-                    framesLeft = timed ? Math.Max(1, (int)Math.Round(seconds / GameScene.FrameTime)) : 1;
+                    KeyCode[] keys = keyNames.Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)).ToArray();
+                    int count = timed ? Math.Max(1, (int)Math.Round(seconds / GameScene.FrameTime)) : 1;
+                    for (int i = 0; i < count; i++) frames.Enqueue(keys);
+                    if (!timed) frames.Enqueue(none); // let go, so that the same keys on the next line are pressed again
                 }
-                if (framesLeft == 0 && lines.IsCompleted) return 0;
+                if (frames.Count == 0 && lines.IsCompleted) return 0;
 
-                scene.Frame(framesLeft > 0 ? keys : new KeyCode[0]);
-                if (framesLeft > 0) framesLeft--;
+                scene.Frame(frames.Count > 0 ? frames.Dequeue() : none);
                 frame++;
                 int ahead = (int)(frame * GameScene.FrameTime * 1000 - clock.ElapsedMilliseconds);
                 if (ahead > 0) Thread.Sleep(ahead);
