@@ -98,7 +98,8 @@ namespace BelveVex.Example
         }
 
         // An enemy prefab, kept inactive as the game keeps its prefabs: a model with an Animator (a speed float and
-        // its triggers, each playing the clip named as it), a skinned mesh, named clips, and the enemy's physics.
+        // its triggers, each playing the clip named as it), a skinned mesh, named clips, a stray cube, and the
+        // enemy's physics (body, collider, a jointed tail).
         private GameObject Character(string name, string[] triggers, bool flying = false)
         {
             GameObject root = new GameObject(name);
@@ -134,6 +135,7 @@ namespace BelveVex.Example
             With<MeshRenderer>(cube);
             With<Rigidbody>(root);
             With<Collider>(root);
+            With<Joint>(Child(model, "Tail"));
             Prefabs[name] = root;
             return root;
         }

@@ -1,7 +1,7 @@
 // The start: hosts (no argument) or joins a host on this machine ("client"); the address and port are the
 // settings BELVEVEX_ADDRESS and BELVEVEX_PORT (default 127.0.0.1 and 7777). Frames run at 60 a second; each line
-// of standard input is one step: key names held together for one frame, then let go ("F8", "K J H G"), "hold KEYS SECONDS",
-// "wait SECONDS", "status" or "quit"; "#" starts a comment. At the end of input it quits.
+// of standard input is one step: key names held together for one frame, then let go ("F8", "K J H G"),
+// "hold KEYS SECONDS", "wait SECONDS", "status" or "quit"; "#" starts a comment. At the end of input it quits.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -32,7 +32,10 @@ namespace BelveVex.Tests
             Assert.Equal(200f, Local.healthBase.maxHealth);
             Assert.Empty(model.GetComponentsInChildren(typeof(Rigidbody), true));
             Assert.Empty(model.GetComponentsInChildren(typeof(Collider), true));
+            Assert.Empty(model.GetComponentsInChildren(typeof(Joint), true));
             Assert.All(model.GetComponentsInChildren(typeof(MonoBehaviour), true), c => Assert.StartsWith("Brarerix", c.GetType().Name));
+            Assert.Null(model.transform.Find("Cube"));
+            Assert.NotNull(model.transform.Find("Boombox"));
 
             Scene.Frame(KeyCode.F8);
             Scene.Frame();
