@@ -329,9 +329,10 @@ namespace Unity.Netcode
             }
         }
 
+        // What arrived before this frame; what the handlers send now arrives on the next.
         private void Update()
         {
-            while (inbox.TryDequeue(out Action action)) action();
+            for (int n = inbox.Count; n > 0 && inbox.TryDequeue(out Action action); n--) action();
         }
     }
 }
