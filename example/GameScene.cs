@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BelveVex;
 using MoreMountains.Feedbacks;
 using RootMotion.Dynamics;
 using Unity.Netcode;
@@ -27,7 +26,7 @@ namespace BelveVex.Example
         public HealthBase Crate;
 
         // Builds the scene, loads the plug-in as BepInEx does, and hosts or joins on address:port.
-        public static GameScene Start(bool host, string address = "127.0.0.1", ushort port = 7777)
+        public static GameScene Start(bool host, string address, ushort port)
         {
             GameScene scene = new GameScene();
             scene.Plugin = new GameObject("BepInEx_Manager").AddComponent<BrarerixPlugin>();
