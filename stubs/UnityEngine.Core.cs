@@ -39,7 +39,7 @@ namespace UnityEngine
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => id;
 
-        internal static IEnumerable<Object> Live => live.Where(o => !o.destroyed).ToList();
+        internal static IEnumerable<Object> Live => live.ToList();
 
         internal void MarkDestroyed()
         {
@@ -384,6 +384,7 @@ namespace UnityEngine
         private static readonly List<Object> pendingDestroy = new List<Object>();
         private static readonly List<Coroutine> coroutines = new List<Coroutine>();
         private static readonly Dictionary<(Type, string), MethodInfo> messageCache = new Dictionary<(Type, string), MethodInfo>();
+        private static readonly Dictionary<Type, int> executionOrder = new Dictionary<Type, int>();
 
         public static void RunFrame(float deltaTime, params KeyCode[] keysHeld)
         {
@@ -393,7 +394,7 @@ namespace UnityEngine
             Physics.Step(deltaTime);
 
             List<MonoBehaviour> behaviours = Object.Live.OfType<MonoBehaviour>()
-                .OrderBy(b => b.GetType().GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0)
+                .OrderBy(b => ExecutionOrder(b.GetType()))
                 .ThenBy(b => b.GetInstanceID()).ToList();
             foreach (MonoBehaviour b in behaviours)
             {
@@ -423,6 +424,16 @@ namespace UnityEngine
             pendingDestroy.Clear();
             coroutines.Clear();
             Time.time = 0f;
+        }
+
+        private static int ExecutionOrder(Type type)
+        {
+            if (!executionOrder.TryGetValue(type, out int order))
+            {
+                order = type.GetCustomAttribute<DefaultExecutionOrder>()?.order ?? 0;
+                executionOrder[type] = order;
+            }
+            return order;
         }
 
         private static bool Runs(MonoBehaviour b) => b != null && b.enabled && b.gameObject.activeInHierarchy;

@@ -131,7 +131,7 @@ namespace UnityEngine
         private static IEnumerable<RaycastHit> Cast(Vector3 origin, float castRadius, Vector3 direction, float maxDistance)
         {
             Vector3 dir = direction.normalized;
-            foreach (Collider c in Object.FindObjectsByType<Collider>(FindObjectsInactive.Exclude, FindObjectsSortMode.None).Where(c => c.gameObject.activeInHierarchy))
+            foreach (Collider c in Object.FindObjectsByType<Collider>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
             {
                 float r = c.radius + castRadius;
                 Vector3 toCenter = c.transform.position - origin;
