@@ -199,10 +199,12 @@ namespace BelveVex.Example
             });
             new EnemyData { name = "SealmanData", prefab = seal };
 
-            for (int i = 0; i < 3; i++)
+            // An enemy before each of the first three spots, and one 5.5 m to the left of the host's spot: where the
+            // Dog's lunge lands its hit when the host turns that way, off the Fairy's beam from the spot to the crate.
+            for (int i = 0; i < 4; i++)
             {
                 GameObject enemy = new GameObject("Enemy_" + i);
-                enemy.transform.position = new Vector3(i * SpotSpacing, 0f, 1.6f);
+                enemy.transform.position = i < 3 ? new Vector3(i * SpotSpacing, 0f, 1.6f) : new Vector3(-5.5f, 0f, 0f);
                 With<Rigidbody>(enemy);
                 With<Collider>(enemy);
                 With<EnemyAi>(enemy);
