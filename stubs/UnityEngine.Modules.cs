@@ -1,8 +1,8 @@
 // Stand-in for the Unity engine's rendering, physics, animation, audio and effects components, which can't be
 // had here. Nothing is drawn or heard: renderers keep a flag, colliders are spheres at their object, a Rigidbody
-// moves its object by its velocity with gravity (not below y = 0), an Animator keeps its parameters and sends the
-// events of a trigger's clip to the scripts on its object, and an AudioSource prints a line when a clip starts,
-// pauses or stops. Only what src/ and the example call.
+// moves its object by its velocity with gravity (not below y = 0), an Animator keeps its parameters, holds its
+// bones in their rest pose and sends the events of a trigger's clip to the scripts on its object, and an
+// AudioSource prints a line when a clip starts, pauses or stops. Only what src/ and the example call.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -198,6 +198,7 @@ namespace UnityEngine
 
         private readonly Dictionary<string, object> values = new Dictionary<string, object>();
         private readonly List<string> triggersToPlay = new List<string>();
+        private Dictionary<Transform, (Vector3 position, Quaternion rotation)> restPose;
 
         public AnimatorControllerParameter[] parameters => runtimeAnimatorController != null ? runtimeAnimatorController.parameters : new AnimatorControllerParameter[0];
 
@@ -223,12 +224,30 @@ namespace UnityEngine
             triggersToPlay.Clear();
         }
 
-        // The animation phase of a frame: each enabled Animator plays the clips of the triggers set since the last
-        // frame, and each event of those clips calls the method of that name on the scripts of the Animator's object.
+        // The stand-in's clips hold no motion: each frame an enabled Animator poses its bones as they stood when it
+        // first ran, its rest pose.
+        private void HoldRestPose()
+        {
+            if (restPose == null)
+            {
+                restPose = Enum.GetValues(typeof(HumanBodyBones)).Cast<HumanBodyBones>().Select(GetBoneTransform)
+                    .Where(t => t != null).Distinct().ToDictionary(t => t, t => (t.localPosition, t.localRotation));
+            }
+            foreach (KeyValuePair<Transform, (Vector3 position, Quaternion rotation)> bone in restPose)
+            {
+                bone.Key.localPosition = bone.Value.position;
+                bone.Key.localRotation = bone.Value.rotation;
+            }
+        }
+
+        // The animation phase of a frame: each enabled Animator holds its bones in their rest pose and plays the clips
+        // of the triggers set since the last frame, and each event of those clips calls the method of that name on the
+        // scripts of the Animator's object.
         internal static void FireAnimationEvents()
         {
             foreach (Animator anim in Object.FindObjectsByType<Animator>(FindObjectsInactive.Exclude, FindObjectsSortMode.None))
             {
+                if (anim.enabled) anim.HoldRestPose();
                 if (!anim.enabled || anim.runtimeAnimatorController == null) { anim.triggersToPlay.Clear(); continue; }
                 List<string> triggers = anim.triggersToPlay.ToList();
                 anim.triggersToPlay.Clear();
