@@ -1,8 +1,8 @@
 // The start: hosts (no argument) or joins a host on this machine ("client"); the address and port are the
 // settings BELVEVEX_ADDRESS and BELVEVEX_PORT (default 127.0.0.1 and 7777). Frames run at 60 a second; each line
 // of standard input is one step: key names held together for one frame, then let go ("F8", "K J H G"),
-// "hold KEYS SECONDS", "wait SECONDS", "turn DEGREES" (the mouse's yaw: the game camera turns about the vertical
-// axis), "status" or "quit"; "#" starts a comment. At the end of input it quits.
+// "hold KEYS SECONDS", "wait SECONDS", "turn DEGREES" (the mouse's yaw: the game camera and the local player turn
+// about the vertical axis), "status" or "quit"; "#" starts a comment. At the end of input it quits.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -52,6 +52,7 @@ namespace BelveVex.Example
                     if (verb == "turn" && words.Length == 2 && float.TryParse(words[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float degrees))
                     {
                         scene.Camera.transform.rotation = Quaternion.Euler(0f, degrees, 0f) * scene.Camera.transform.rotation;
+                        scene.LocalPlayer.transform.rotation = Quaternion.Euler(0f, degrees, 0f) * scene.LocalPlayer.transform.rotation;
                         continue;
                     }
                     bool timed = verb == "hold" || verb == "wait";
