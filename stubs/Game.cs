@@ -130,7 +130,7 @@ public class PlayerNetworking : GameEntityBase
         if (player == null || player.IsLocalPlayer) return;
         player.transform.rotation = Quaternion.Euler(0f, yaw, 0f);
         player.Body.transform.position = position;
-        player.Body.linearVelocity = velocity;
+        player.OnReceiveVelocity(velocity);
         if (NetworkManager.Singleton.IsServer) player.SendState(ClientsBut(sender));
     }
 
@@ -150,10 +150,11 @@ public class PlayerNetworking : GameEntityBase
 
     private void SendState(IEnumerable<ulong> to)
     {
+        Rigidbody body = Body;
         Send(StateMessage, to, w =>
         {
-            w.WriteValueSafe(Body.position);
-            w.WriteValueSafe(Body.linearVelocity);
+            w.WriteValueSafe(body.position);
+            w.WriteValueSafe(body.linearVelocity);
             w.WriteValueSafe(transform.rotation.eulerAngles.y);
         });
     }
