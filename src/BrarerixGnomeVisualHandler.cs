@@ -38,6 +38,7 @@ namespace BelveVex
         private ArrayList allSpeedFloatParams = new ArrayList();
         private bool hasFlyingBool = false;
         private string[] attackTriggers = new string[] { "Attack" };
+        private bool attackTriggersConfigured = false;
         private float attackHitDelay = 0.35f;
         private float attackCooldown = 0.9f;
         private float attackDamage = 40f;
@@ -47,8 +48,8 @@ namespace BelveVex
 
         private BrarerixSoundRelay soundRelay;
         private ArrayList boomboxAudioSources = new ArrayList();
-        private static float cachedAttackRadius = 1.6f;
-        private static float cachedAttackRange = 1.8f;
+        private float cachedAttackRadius = 1.6f;
+        private float cachedAttackRange = 1.8f;
         private static float cachedKnockbackForce = 16f;
 
         // FAIRY laser
@@ -578,7 +579,7 @@ namespace BelveVex
                 }
             }
 
-            if (mode >= 3 && discoveredTriggers.Count > 0)
+            if (mode >= 3 && discoveredTriggers.Count > 0 && !attackTriggersConfigured)
             {
                 attackTriggers = discoveredTriggers.ToArray(typeof(string)) as string[];
             }
@@ -763,6 +764,7 @@ namespace BelveVex
         {
             speedFloatParam = "NormalizedSpeed";
             cachedKnockbackForce = 16f;
+            attackTriggersConfigured = false;
 
             if (mode == 2) // SPIDERMAN uses the slap trigger
             {
@@ -800,6 +802,7 @@ namespace BelveVex
                     string[] parsed = new string[list.Count];
                     for (int i = 0; i < list.Count; i++) parsed[i] = list[i] as string;
                     attackTriggers = parsed;
+                    attackTriggersConfigured = true;
                 }
 
                 ReadFloatField(c, t, flags, new string[] { "hitDelay", "attackDelay", "damageDelay", "delay" }, ref attackHitDelay);
@@ -935,6 +938,10 @@ namespace BelveVex
             }
 
             float newMax = originalMaxHealth * multiplier;
+            float oldMax = originalMaxHealth;
+            if (fMaxHealth != null && fMaxHealth.FieldType == typeof(float)) oldMax = (float)fMaxHealth.GetValue(healthObj);
+            else if (pMaxHealth != null && pMaxHealth.PropertyType == typeof(float)) { try { oldMax = (float)pMaxHealth.GetValue(healthObj); } catch { } }
+            if (oldMax <= 0f) oldMax = originalMaxHealth;
 
             if (fMaxHealth != null && fMaxHealth.FieldType == typeof(float))
                 fMaxHealth.SetValue(healthObj, newMax);
@@ -954,7 +961,7 @@ namespace BelveVex
                         if (fCur.FieldType == typeof(float))
                         {
                             float curVal = (float)fCur.GetValue(healthObj);
-                            fCur.SetValue(healthObj, Mathf.Min(newMax, newMax * Mathf.Max(1f, (curVal / originalMaxHealth))));
+                            fCur.SetValue(healthObj, Mathf.Min(newMax, newMax * (curVal / oldMax)));
                             break;
                         }
                         else if (fCur.GetValue(healthObj) != null)
@@ -964,7 +971,7 @@ namespace BelveVex
                             if (pVal != null && pVal.PropertyType == typeof(float) && pVal.CanWrite)
                             {
                                 float curVal = (float)pVal.GetValue(netVal);
-                                pVal.SetValue(netVal, Mathf.Min(newMax, newMax * Mathf.Max(1f, (curVal / originalMaxHealth))));
+                                pVal.SetValue(netVal, Mathf.Min(newMax, newMax * (curVal / oldMax)));
                                 break;
                             }
                         }
@@ -1118,12 +1125,12 @@ namespace BelveVex
                 foreach (MethodInfo m in c.GetType().GetMethods(flags))
                 {
                     string mName = m.Name;
-                    if (mName.IndexOf("Tie", StringComparison.OrdinalIgnoreCase) < 0 &&
-                        mName.IndexOf("Bind", StringComparison.OrdinalIgnoreCase) < 0 &&
-                        mName.IndexOf("Restrain", StringComparison.OrdinalIgnoreCase) < 0 &&
-                        mName.IndexOf("Capture", StringComparison.OrdinalIgnoreCase) < 0 &&
-                        mName.IndexOf("Web", StringComparison.OrdinalIgnoreCase) < 0 &&
-                        mName.IndexOf("Stun", StringComparison.OrdinalIgnoreCase) < 0) continue;
+                    if (!mName.StartsWith("Tie", StringComparison.OrdinalIgnoreCase) &&
+                        !mName.StartsWith("Bind", StringComparison.OrdinalIgnoreCase) &&
+                        !mName.StartsWith("Restrain", StringComparison.OrdinalIgnoreCase) &&
+                        !mName.StartsWith("Capture", StringComparison.OrdinalIgnoreCase) &&
+                        !mName.StartsWith("Web", StringComparison.OrdinalIgnoreCase) &&
+                        !mName.StartsWith("Stun", StringComparison.OrdinalIgnoreCase)) continue;
 
                     ParameterInfo[] pInfos = m.GetParameters();
                     try
@@ -1316,6 +1323,7 @@ namespace BelveVex
                 if (hb != null)
                 {
                     if (sp != null && hb.transform.IsChildOf(sp.transform.root)) continue;
+                    if (hb.GetComponentInParent(typeof(GameEntityBase)) != null) continue;
                     MethodInfo kMi = hb.GetType().GetMethod("Kill", flags, null, Type.EmptyTypes, null);
                     if (kMi != null) { try { kMi.Invoke(hb, null); } catch { } }
                 }
@@ -1618,13 +1626,16 @@ namespace BelveVex
                 if (pn != null && pn.OwnerClientId == attackerClientId) { sp = pn; break; }
             }
 
-            Vector3 hitCenter = origin + direction.normalized * (cachedAttackRange * 0.7f);
+            BrarerixGnomeVisualHandler vh = sp != null ? sp.GetComponent(typeof(BrarerixGnomeVisualHandler)) as BrarerixGnomeVisualHandler : null;
+            float attackRange = vh != null ? vh.cachedAttackRange : 1.8f;
+            float attackRadius = vh != null ? vh.cachedAttackRadius : 1.6f;
+            Vector3 hitCenter = origin + direction.normalized * (attackRange * 0.7f);
             bool hitAnyone = false;
             foreach (GameEntityBase e in allEntities)
             {
                 if (e == null || e == (GameEntityBase)sp || e.IsDead) continue;
                 float dist = Vector3.Distance(hitCenter, e.Center);
-                if (dist > cachedAttackRadius * 0.7f + 0.6f) continue;
+                if (dist > attackRadius * 0.7f + 0.6f) continue;
                 hitAnyone = true;
                 ApplyEntityDamage(e, damage);
                 if (applyStun)

@@ -37,14 +37,17 @@ namespace BelveVex.Tests
             Assert.Null(model.transform.Find("Cube"));
             Assert.NotNull(model.transform.Find("Boombox"));
 
+            Local.healthBase.currentHealth = 160f;
             Scene.Frame(KeyCode.F8);
             Scene.Frame();
             Assert.Null(Model(Local));
             Assert.True(gnome.enabled);
             Assert.Equal(100f, Local.healthBase.maxHealth);
+            Assert.Equal(80f, Local.healthBase.currentHealth);
 
             Scene.Frame(KeyCode.F8);
             Assert.Equal("CustomSkin_1_0", Model(Local).name);
+            Assert.Equal(160f, Local.healthBase.currentHealth);
         }
 
         // Each secret character comes from its own place in the game: AiDirector entries (Redcap past the
@@ -186,6 +189,8 @@ namespace BelveVex.Tests
             Fairy prefab = Scene.Prefabs["Fairy"].GetComponent<Fairy>();
             VisualEffect eyes = (VisualEffect)Model(Local).GetComponentInChildren(typeof(VisualEffect), true);
             MMF_Player[] feedbacks = Model(Local).GetComponentsInChildren(typeof(MMF_Player), true).Cast<MMF_Player>().ToArray();
+            Scene.Frame(KeyCode.R);
+            Assert.Equal(50f, Enemy.healthBase.currentHealth);
             Scene.Frames(0.5f, KeyCode.R);
             Assert.True(eyes.playing);
             Assert.All(feedbacks, f => Assert.True(f.IsPlaying));

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -77,6 +78,21 @@ namespace BelveVex.Tests
             Assert.Equal(Vector3.zero, Controller(remote).linearVelocity);
             Assert.True(Enemy.IsRagdolled);
             Assert.True(Enemy.GetComponent<Rigidbody>().linearVelocity.z > 10f);
+        }
+
+        [Fact]
+        public void Attack_OnlyThePrefabsConfiguredTriggersFireAmongTheAnimatorsOthers()
+        {
+            RuntimeAnimatorController controller = ((Animator)Scene.Prefabs["Redcap"].GetComponentInChildren(typeof(Animator), true)).runtimeAnimatorController;
+            controller.parameters = controller.parameters.Append(new AnimatorControllerParameter { name = "Death", type = AnimatorControllerParameterType.Trigger }).ToArray();
+            Wear(6);
+            for (int i = 0; i < 12; i++)
+            {
+                Scene.Frame(KeyCode.R);
+                Scene.Frames(0.85f);
+            }
+            Assert.True(ModelAnimator(Local).GetBool("Attack") || ModelAnimator(Local).GetBool("Kick"));
+            Assert.False(ModelAnimator(Local).GetBool("Death"));
         }
 
         [Fact]
