@@ -50,7 +50,7 @@ namespace BelveVex
         private ArrayList boomboxAudioSources = new ArrayList();
         private float cachedAttackRadius = 1.6f;
         private float cachedAttackRange = 1.8f;
-        private static float cachedKnockbackForce = 16f;
+        private float cachedKnockbackForce = 16f;
 
         // FAIRY laser
         private Component fairyLaserEyesVfx;
