@@ -925,23 +925,18 @@ namespace BelveVex
             FieldInfo fMaxHealth = healthType.GetField("maxHealth", flags) ?? healthType.GetField("MaxHealth", flags) ?? healthType.GetField("_maxHealth", flags);
             PropertyInfo pMaxHealth = healthType.GetProperty("MaxHealth", flags) ?? healthType.GetProperty("maxHealth", flags);
 
-            if (originalMaxHealth <= 0f)
+            float oldMax = 0f;
+            if (fMaxHealth != null && fMaxHealth.FieldType == typeof(float))
+                oldMax = (float)fMaxHealth.GetValue(healthObj);
+            else if (pMaxHealth != null && pMaxHealth.PropertyType == typeof(float))
             {
-                if (fMaxHealth != null && fMaxHealth.FieldType == typeof(float))
-                    originalMaxHealth = (float)fMaxHealth.GetValue(healthObj);
-                else if (pMaxHealth != null && pMaxHealth.PropertyType == typeof(float))
-                {
-                    try { originalMaxHealth = (float)pMaxHealth.GetValue(healthObj); } catch { }
-                }
-                
-                if (originalMaxHealth <= 0f) originalMaxHealth = 100f;
+                try { oldMax = (float)pMaxHealth.GetValue(healthObj); } catch { }
             }
 
-            float newMax = originalMaxHealth * multiplier;
-            float oldMax = originalMaxHealth;
-            if (fMaxHealth != null && fMaxHealth.FieldType == typeof(float)) oldMax = (float)fMaxHealth.GetValue(healthObj);
-            else if (pMaxHealth != null && pMaxHealth.PropertyType == typeof(float)) { try { oldMax = (float)pMaxHealth.GetValue(healthObj); } catch { } }
+            if (originalMaxHealth <= 0f) originalMaxHealth = oldMax > 0f ? oldMax : 100f;
             if (oldMax <= 0f) oldMax = originalMaxHealth;
+
+            float newMax = originalMaxHealth * multiplier;
 
             if (fMaxHealth != null && fMaxHealth.FieldType == typeof(float))
                 fMaxHealth.SetValue(healthObj, newMax);
