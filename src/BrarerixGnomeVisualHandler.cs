@@ -720,7 +720,7 @@ namespace BelveVex
                 if (t == null || t.gameObject == root) continue;
                 string tName = t.name.ToLowerInvariant();
 
-                // Keep the boombox mesh for BIBI
+                // Keep the boombox mesh for Brarerix
                 bool isBoombox = tName.Contains("boombox") || tName.Contains("musicbox") || tName.Contains("jukebox") || tName.Contains("radio");
                 if (mode == 1 && isBoombox) continue;
 
@@ -766,7 +766,7 @@ namespace BelveVex
             cachedKnockbackForce = 16f;
             attackTriggersConfigured = false;
 
-            if (mode == 2) // SPIDERMAN uses the slap trigger
+            if (mode == 2) // Seal uses the slap trigger
             {
                 attackTriggers = new string[] { "Slap" };
                 attackHitDelay = 0.3f;
@@ -774,7 +774,7 @@ namespace BelveVex
                 return;
             }
 
-            if (mode == 3) // KHALVINNOID uses the Fairy attack trigger
+            if (mode == 3) // Fairy uses its attack trigger
             {
                 attackTriggers = new string[] { "Attack" };
                 attackHitDelay = 0.1f;
@@ -1355,13 +1355,13 @@ namespace BelveVex
                 SpawnVisualInstance(targetPlayer, currentMode, activePrefab, modelScale);
             }
 
-            // Infinite stamina for KHALVINNOID (3) and ISLANDGNOME (4)
+            // Infinite stamina for Fairy (3) and Seagull (4)
             if (currentMode == 3 || currentMode == 4)
             {
                 RefillInfiniteStamina();
             }
 
-            // ISLANDGNOME: jetpack lift while Space is held
+            // SEAGULL: jetpack lift while Space is held
             if (currentMode == 4 && UnityEngine.Input.GetKey(KeyCode.Space) && !IsPlayerRagdolledOrDead() && playerRigidbody != null)
             {
                 Vector3 v = playerRigidbody.linearVelocity;
@@ -1732,7 +1732,7 @@ namespace BelveVex
 
                 if (!anim.enabled) anim.enabled = true;
 
-                // ISLANDGNOME: drive the Flying bool
+                // SEAGULL: drive the Flying bool
                 if (currentMode == 4 && hasFlyingBool)
                 {
                     anim.SetBool("Flying", actuallyFlying);

@@ -694,7 +694,7 @@ namespace BelveVex
             if (cacheField != null) return cacheField;
 
             BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-            string allPrefabsList = ""; // v22.1: every prefab seen in the AiDirector
+            string allPrefabsList = ""; // Every prefab seen in the AiDirector
 
             // PRIMARY: if a component name is available, search every loaded prefab for that component type.
             // This is what finds exactly "Fairy" and "Seagull" regardless of how the prefab is named.
@@ -746,7 +746,7 @@ namespace BelveVex
                             foreach (object entry in iter)
                             {
                                 if (entry == null) continue;
-                                // v22.1: record ALL prefabs in the AiDirector (with no exclusions applied) for discovery logging
+                                // Record ALL prefabs in the AiDirector (with no exclusions applied) for discovery logging
                                 GameObject anyPrefab = ExtractAnyPrefabFromEntry(entry, flags);
                                 if (anyPrefab != null && !loggedAllAiPrefabs)
                                 {
@@ -821,7 +821,7 @@ namespace BelveVex
             return null;
         }
 
-        // v22.1 discovery helper: pulls ANY prefab out of an AiDirector entry (no keyword/exclusion filtering).
+        // Discovery helper: pulls ANY prefab out of an AiDirector entry (no keyword/exclusion filtering).
         private GameObject ExtractAnyPrefabFromEntry(object entry, BindingFlags flags)
         {
             FieldInfo[] fields = entry.GetType().GetFields(flags);
