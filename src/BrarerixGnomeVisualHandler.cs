@@ -226,7 +226,7 @@ namespace BelveVex
                 if (headBone != null)
                     myCamera.transform.position = headBone.position + Vector3.up * 0.12f;
                 else
-                    myCamera.transform.position = ((GameEntityBase)targetPlayer).Center + Vector3.up * 0.25f;
+                    myCamera.transform.position = targetPlayer.Center + Vector3.up * 0.25f;
                 return;
             }
 
@@ -407,7 +407,7 @@ namespace BelveVex
             }
             else
             {
-                visualRoot.transform.position = ((GameEntityBase)targetPlayer).Center - Vector3.up * 0.25f;
+                visualRoot.transform.position = targetPlayer.Center - Vector3.up * 0.25f;
                 visualRoot.transform.rotation = Quaternion.Euler(80f, GetSyncedPlayerRotation().eulerAngles.y, 0f);
                 return;
             }
@@ -618,7 +618,7 @@ namespace BelveVex
                 return controllerTransform != null ? controllerTransform.position : targetPlayer.transform.position;
             }
 
-            Vector3 remotePos = ((GameEntityBase)targetPlayer).Position;
+            Vector3 remotePos = targetPlayer.Position;
             if (remotePos.sqrMagnitude <= 0.001f)
             {
                 remotePos = controllerTransform != null ? controllerTransform.position : targetPlayer.transform.position;
@@ -657,7 +657,7 @@ namespace BelveVex
                 }
             }
 
-            return Quaternion.Euler(0f, ((GameEntityBase)targetPlayer).Rotation.eulerAngles.y, 0f);
+            return Quaternion.Euler(0f, targetPlayer.Rotation.eulerAngles.y, 0f);
         }
 
         private void FindHeadAndHandBones()
@@ -1078,7 +1078,7 @@ namespace BelveVex
 
             foreach (GameEntityBase e in allEntities)
             {
-                if (e == null || e == (GameEntityBase)self || e.IsDead) continue;
+                if (e == null || e == self || e.IsDead) continue;
                 Vector3 toE = e.Center - origin;
                 float d = toE.magnitude;
                 if (d > bestDist) continue;
@@ -1292,7 +1292,7 @@ namespace BelveVex
 
             foreach (GameEntityBase e in allEntities)
             {
-                if (e == null || e == (GameEntityBase)sp || e.IsDead) continue;
+                if (e == null || e == sp || e.IsDead) continue;
 
                 float t = Vector3.Dot(e.Center - originPos, fwd);
                 if (t <= -0.2f || t > len + 0.8f) continue;
@@ -1628,7 +1628,7 @@ namespace BelveVex
             bool hitAnyone = false;
             foreach (GameEntityBase e in allEntities)
             {
-                if (e == null || e == (GameEntityBase)sp || e.IsDead) continue;
+                if (e == null || e == sp || e.IsDead) continue;
                 float dist = Vector3.Distance(hitCenter, e.Center);
                 if (dist > attackRadius * 0.7f + 0.6f) continue;
                 hitAnyone = true;
