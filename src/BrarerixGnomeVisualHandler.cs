@@ -312,9 +312,9 @@ namespace BelveVex
                 {
                     boomboxAudioSources.Add(asrc);
                     asrc.loop = true;
-                    bool mode1PlayerEnabled = BrarerixPlugin.GetPlayerMusicEnabled(player.OwnerClientId);
-                    asrc.mute = !mode1PlayerEnabled;
-                    if (mode1PlayerEnabled)
+                    bool playerMusicEnabled = BrarerixPlugin.GetPlayerMusicEnabled(player.OwnerClientId);
+                    asrc.mute = !playerMusicEnabled;
+                    if (playerMusicEnabled)
                     {
                         if (!asrc.isPlaying) asrc.Play();
                     }
@@ -1143,15 +1143,15 @@ namespace BelveVex
         private void UpdateServerBibiGrabAndTie()
         {
             if (NetworkManager.Singleton == null || !NetworkManager.Singleton.IsServer || targetPlayer == null) return;
-            ulong bId = targetPlayer.OwnerClientId;
+            ulong bibiClientId = targetPlayer.OwnerClientId;
 
             // Host pulls the grabbed target to a point in front of BIBI
-            if (bibiGrabbedTargets.ContainsKey(bId))
+            if (bibiGrabbedTargets.ContainsKey(bibiClientId))
             {
-                GameEntityBase grabbed = bibiGrabbedTargets[bId] as GameEntityBase;
+                GameEntityBase grabbed = bibiGrabbedTargets[bibiClientId] as GameEntityBase;
                 if (grabbed == null || grabbed.IsDead || IsPlayerRagdolledOrDead() || IsEntityKnockbackImmune(grabbed))
                 {
-                    bibiGrabbedTargets.Remove(bId);
+                    bibiGrabbedTargets.Remove(bibiClientId);
                 }
                 else
                 {
@@ -1275,12 +1275,12 @@ namespace BelveVex
         {
             if (NetworkManager.Singleton == null || !NetworkManager.Singleton.IsServer) return;
 
-            PlayerNetworking sp = null;
+            PlayerNetworking shooterPlayer = null;
             GameEntityBase[] allEntities = UnityEngine.Object.FindObjectsByType<GameEntityBase>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
             foreach (GameEntityBase e in allEntities)
             {
                 PlayerNetworking pn = e as PlayerNetworking;
-                if (pn != null && pn.OwnerClientId == shooterClientId) { sp = pn; break; }
+                if (pn != null && pn.OwnerClientId == shooterClientId) { shooterPlayer = pn; break; }
             }
 
             Vector3 diff = targetPos - originPos;
@@ -1292,7 +1292,7 @@ namespace BelveVex
 
             foreach (GameEntityBase e in allEntities)
             {
-                if (e == null || e == sp || e.IsDead) continue;
+                if (e == null || e == shooterPlayer || e.IsDead) continue;
 
                 float t = Vector3.Dot(e.Center - originPos, fwd);
                 if (t <= -0.2f || t > len + 0.8f) continue;
@@ -1312,15 +1312,15 @@ namespace BelveVex
             {
                 Collider c = wallHits[k].collider;
                 if (c == null) continue;
-                if (sp != null && c.transform.IsChildOf(sp.transform.root)) continue;
+                if (shooterPlayer != null && c.transform.IsChildOf(shooterPlayer.transform.root)) continue;
 
                 Component hb = c.GetComponentInParent(typeof(HealthBase));
                 if (hb != null)
                 {
-                    if (sp != null && hb.transform.IsChildOf(sp.transform.root)) continue;
+                    if (shooterPlayer != null && hb.transform.IsChildOf(shooterPlayer.transform.root)) continue;
                     if (hb.GetComponentInParent(typeof(GameEntityBase)) != null) continue;
-                    MethodInfo kMi = hb.GetType().GetMethod("Kill", flags, null, Type.EmptyTypes, null);
-                    if (kMi != null) { try { kMi.Invoke(hb, null); } catch { } }
+                    MethodInfo killMethod = hb.GetType().GetMethod("Kill", flags, null, Type.EmptyTypes, null);
+                    if (killMethod != null) { try { killMethod.Invoke(hb, null); } catch { } }
                 }
             }
         }
@@ -1613,22 +1613,22 @@ namespace BelveVex
         {
             if (NetworkManager.Singleton == null || !NetworkManager.Singleton.IsServer) return;
 
-            PlayerNetworking sp = null;
+            PlayerNetworking attackerPlayer = null;
             GameEntityBase[] allEntities = UnityEngine.Object.FindObjectsByType<GameEntityBase>(FindObjectsInactive.Exclude, FindObjectsSortMode.None);
             foreach (GameEntityBase e in allEntities)
             {
                 PlayerNetworking pn = e as PlayerNetworking;
-                if (pn != null && pn.OwnerClientId == attackerClientId) { sp = pn; break; }
+                if (pn != null && pn.OwnerClientId == attackerClientId) { attackerPlayer = pn; break; }
             }
 
-            BrarerixGnomeVisualHandler vh = sp != null ? sp.GetComponent(typeof(BrarerixGnomeVisualHandler)) as BrarerixGnomeVisualHandler : null;
+            BrarerixGnomeVisualHandler vh = attackerPlayer != null ? attackerPlayer.GetComponent(typeof(BrarerixGnomeVisualHandler)) as BrarerixGnomeVisualHandler : null;
             float attackRange = vh != null ? vh.cachedAttackRange : 1.8f;
             float attackRadius = vh != null ? vh.cachedAttackRadius : 1.6f;
             Vector3 hitCenter = origin + direction.normalized * (attackRange * 0.7f);
             bool hitAnyone = false;
             foreach (GameEntityBase e in allEntities)
             {
-                if (e == null || e == sp || e.IsDead) continue;
+                if (e == null || e == attackerPlayer || e.IsDead) continue;
                 float dist = Vector3.Distance(hitCenter, e.Center);
                 if (dist > attackRadius * 0.7f + 0.6f) continue;
                 hitAnyone = true;
@@ -1722,8 +1722,8 @@ namespace BelveVex
             smoothedSpeed = Mathf.Lerp(smoothedSpeed, targetSpeed, dt * 10.0f);
 
             // Flying while Space is held, or when off the ground and moving vertically
-            bool hitG = Physics.Raycast(curPos + Vector3.up * 0.45f, Vector3.down, 0.75f);
-            bool actuallyFlying = (targetPlayer.IsLocalPlayer && UnityEngine.Input.GetKey(KeyCode.Space)) || (!hitG && Mathf.Abs(yVel) > 0.45f);
+            bool hitGround = Physics.Raycast(curPos + Vector3.up * 0.45f, Vector3.down, 0.75f);
+            bool actuallyFlying = (targetPlayer.IsLocalPlayer && UnityEngine.Input.GetKey(KeyCode.Space)) || (!hitGround && Mathf.Abs(yVel) > 0.45f);
 
             for (int i = 0; i < allVisualAnimators.Count; i++)
             {
