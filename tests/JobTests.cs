@@ -8,7 +8,7 @@ using Xunit;
 
 namespace BelveVex.Tests
 {
-    // One short test a job of ../shared/PLAN.md, through the plug-in as the example loads it.
+    // One short test for each thing the plug-in does, through the plug-in as the example loads it.
     public class JobTests : SceneTest
     {
         [Fact]
